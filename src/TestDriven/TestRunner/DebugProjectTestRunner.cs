@@ -10,7 +10,6 @@ using System.Threading;
 using System.Xml;
 using EnvDTE;
 using VSLangProj;
-using TortaTec.Dialogs;
 using TortaTec.PEToolkit;
 using TortaTec.EnvDte;
 using TortaTec.Remoting;
@@ -98,7 +97,7 @@ namespace TestDriven.TestRunner
                     ProcessStartInfo psi = invoker.StartInfo;
 
                     debugProgram( currentProject , traceListener , 
-                        dte , psi.FileName , psi.Arguments );
+                        ( _DTE ) dte , psi.FileName , psi.Arguments );
                     
                     TestRunResult result = new TestRunResult();
                     result.IsExecuted = true;

@@ -8,6 +8,7 @@ using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using System.Security.Principal;
 using ComTypes = System.Runtime.InteropServices.ComTypes;
+using Process = System.Diagnostics.Process;
 using EnvDTE;
 using Microsoft.Win32;
 using TortaTec.PEToolkit;

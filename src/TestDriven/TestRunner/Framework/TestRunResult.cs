@@ -1,0 +1,11 @@
+using System;
+
+namespace TestDriven.TestRunner.Framework
+{
+	[Serializable]
+	public class TestRunResult
+	{
+		public bool IsExecuted;
+		public bool IsSuccess;
+	}
+}
