@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Xml;
 using TestDriven.TestRunner.Framework;
 
 namespace TestDriven.TestRunner.Server
@@ -15,6 +16,10 @@ namespace TestDriven.TestRunner.Server
 
 		public AppDomainTestRunner(string runnerAssemblyPath, string typeName, string appBase, string configFile)
 		{
+			// A malformed .config stops the run here, as an XmlException.
+			if (configFile != null)
+				new XmlDocument().Load(configFile);
+
 			AppDomainSetup setup = new AppDomainSetup();
 			setup.ApplicationBase = appBase;
 			setup.ConfigurationFile = configFile;
