@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.Threading;
 using NUnit.Framework;
 
 namespace SampleTests
@@ -26,6 +28,26 @@ namespace SampleTests
 		[Test, Ignore("Not written yet")]
 		public void DividesByZero()
 		{
+		}
+	}
+
+	/// <summary>
+	/// Run only when named: they show the runner process's environment, and give a run to abort.
+	/// </summary>
+	[TestFixture, Explicit]
+	public class RunnerProcessTests
+	{
+		[Test]
+		public void PrintsEnvironment()
+		{
+			Console.WriteLine("Process {0}: COR_PROFILER={1}, ComPlus_Version={2}", Process.GetCurrentProcess().Id,
+				Environment.GetEnvironmentVariable("COR_PROFILER"), Environment.GetEnvironmentVariable("ComPlus_Version"));
+		}
+
+		[Test]
+		public void Sleeps()
+		{
+			Thread.Sleep(60000);
 		}
 	}
 }

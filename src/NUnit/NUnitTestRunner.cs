@@ -57,7 +57,8 @@ namespace TestDriven.TestRunner.NUnit
 
 			public void TestFinished(ITestResult result)
 			{
-				if (result.Test.IsSuite)
+				// Explicit tests that testPath does not name are not run, so they are not reported.
+				if (result.Test.IsSuite || result.ResultState.Label == ResultState.Explicit.Label)
 					return;
 				if (result.Output.Length > 0)
 					_traceListener.WriteLine(result.Output.TrimEnd('\r', '\n'));

@@ -28,7 +28,7 @@ namespace TestDriven.TestRunner.Server
 			// 
 			this.ManagerLabel.Location = new Point(8, 12);
 			this.ManagerLabel.Size = new Size(100, 20);
-			this.ManagerLabel.Text = "Test Runner Manager:";
+			this.ManagerLabel.Text = "Manager URL:";
 			// 
 			// ManagerURLTextBox
 			// 
