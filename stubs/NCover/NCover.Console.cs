@@ -23,7 +23,7 @@ namespace NCover
 
 			string program = args[0];
 			string arguments = "";
-			string coverageFile = "Coverage.xml";
+			string coverageFile = null;
 			string excludeAttribute = null;
 			for (int i = 1; i < args.Length; i++)
 			{
@@ -35,8 +35,8 @@ namespace NCover
 					arguments += (arguments.Length > 0 ? " " : "") + quote(args[i]);
 			}
 
-			// Without a list, the assemblies with symbols beside the program's working folder are
-			// the ones to cover.
+			// Without a list, the assemblies with symbols in the working folder are the ones to
+			// cover.
 			ArrayList assemblies = new ArrayList();
 			foreach (string pdbFile in Directory.GetFiles(Environment.CurrentDirectory, "*.pdb"))
 				assemblies.Add(Path.GetFileNameWithoutExtension(pdbFile));
