@@ -26,7 +26,7 @@ namespace RunTests
 			string testPath = args.Length > 2 ? args[2] : "";
 
 			object runner = CreateTestRunner(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, runnerName);
-			using (HostContainer container = new HostContainer())
+			using (HostContainer container = new HostContainer(assemblyPath))
 			{
 				if (runner is IComponent)
 					container.Add((IComponent) runner);
@@ -79,13 +79,29 @@ namespace RunTests
 	}
 
 	/// <summary>
-	/// The container the host sites its runners in.
+	/// The container the host sites its runners in: it serves the Visual Studio stand-in's DTE,
+	/// opened with the test assembly's project, <assembly dir>/../<assembly name>.csproj.
 	/// </summary>
 	class HostContainer : Container
 	{
+		VisualStudio.Dte dte;
+
+		public HostContainer(string assemblyPath)
+		{
+			string projectFile = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(assemblyPath)), Path.GetFileNameWithoutExtension(assemblyPath) + ".csproj");
+			dte = new VisualStudio.Dte(projectFile);
+		}
+
 		public object Project
 		{
-			get { return null; }
+			get { return dte.Project.GetTransparentProxy(); }
+		}
+
+		protected override object GetService(Type service)
+		{
+			if (service == typeof(EnvDTE.DTE))
+				return dte.GetTransparentProxy();
+			return base.GetService(service);
 		}
 	}
 
