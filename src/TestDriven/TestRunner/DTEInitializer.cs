@@ -67,7 +67,8 @@ namespace TestDriven.TestRunner
 		{
 			// Releases the cross-domain wrapper and clears the domain data, so code must not use
 			// "DTE" after dispose.
-			Marshal.ReleaseComObject(dte);
+			if (Marshal.IsComObject(dte))
+				Marshal.ReleaseComObject(dte);
 			AppDomain.CurrentDomain.SetData("DTE", null);
 		}
 	}
