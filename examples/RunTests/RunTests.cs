@@ -80,7 +80,7 @@ namespace RunTests
 
 	/// <summary>
 	/// The container the host sites its runners in: it serves the Visual Studio stand-in's DTE,
-	/// opened with the test assembly's project, <assembly dir>/../<assembly name>.csproj.
+	/// opened with the test assembly's project (../SampleTests.csproj for bin/SampleTests.dll).
 	/// </summary>
 	class HostContainer : Container
 	{
