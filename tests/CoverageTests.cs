@@ -185,6 +185,42 @@ namespace TestDriven.TestRunner.Tests
 		}
 
 		[Fact]
+		public void TeamCoverageInstrumentsMonitorsAndOpensTheCoverageFile()
+		{
+			VisualStudio.Dte dte = new VisualStudio.Dte(DebugTests.SampleProject);
+			TeamCoverageTestRunner runner = new TeamCoverageTestRunner();
+			RecordingListener listener = new RecordingListener();
+			using (Container container = new DebugTests.DteContainer(dte))
+			{
+				container.Add(runner);
+				Assert.True(runner.Available);
+				runner.RunStarted(container, EventArgs.Empty);
+				Assert.True(runner.Run(listener, listener, RecordingListener.SampleTests, "").IsExecuted);
+				runner.RunFinnished(container, EventArgs.Empty);
+
+				Assert.Equal(3, listener.Results.Count);
+				Assert.Contains("VSInstr: instrumented " + RecordingListener.SampleTests, listener.Trace);
+				Assert.Matches("skipping strong name verification for \\*(.|\n)*Adding 2 and 2(.|\n)*verifying strong names again for \\*", listener.Trace);
+				string coverageFile = System.Text.RegularExpressions.Regex.Match(dte.Log.ToString(), "opening (.*\\.coverage)").Groups[1].Value;
+				Assert.True(File.Exists(coverageFile));
+
+				listener = new RecordingListener();
+				string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+				Directory.CreateDirectory(dir);
+				Assert.Null(runner.Run(listener, listener, Path.Combine(dir, "SampleTests.dll"), ""));
+				Assert.Contains("VSTT coverage only works with assemblies that have PDB information.", listener.Trace);
+
+				using (new RegistryValues(Registry.LocalMachine, @"SOFTWARE\Microsoft\VisualStudio\8.0", "InstallDir", "/nowhere/Common7/IDE"))
+				{
+					Assert.False(runner.Available);
+					Assert.Null(runner.Run(listener, listener, RecordingListener.SampleTests, ""));
+				}
+				Assert.Contains("Coverage support is only available when the VS2005 'Performance Tools' are installed.", listener.Trace);
+				Assert.Equal(0, listener.Results.Count);
+			}
+		}
+
+		[Fact]
 		public void DotTraceRunsTheTestsAndWritesANewSnapshot()
 		{
 			string snapshot = RecordingListener.SampleTests + ".dtc";

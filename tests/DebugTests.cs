@@ -18,7 +18,7 @@ namespace TestDriven.TestRunner.Tests
 	/// </summary>
 	public class DebugTests
 	{
-		class DteContainer : Container
+		internal class DteContainer : Container
 		{
 			Dte dte;
 
@@ -35,7 +35,7 @@ namespace TestDriven.TestRunner.Tests
 			}
 		}
 
-		static string SampleProject
+		internal static string SampleProject
 		{
 			get { return Path.GetFullPath(Path.Combine(RecordingListener.BinDir, "../examples/SampleTests/SampleTests.csproj")); }
 		}
