@@ -216,7 +216,7 @@ namespace TestDriven.TestRunner.Tests
 					Assert.Null(runner.Run(listener, listener, RecordingListener.SampleTests, ""));
 				}
 				Assert.Contains("Coverage support is only available when the VS2005 'Performance Tools' are installed.", listener.Trace);
-				Assert.Equal(0, listener.Results.Count);
+				Assert.Empty(listener.Results);
 			}
 		}
 

@@ -65,8 +65,8 @@ namespace TestDriven.TestRunner
 
 		public void TearDown()
 		{
-			// Releases the cross-domain wrapper and clears the domain data, so code must not use
-			// "DTE" after dispose.
+			// Releases the cross-domain COM wrapper, where there is one, and clears the domain data,
+			// so code must not use "DTE" after dispose.
 			if (Marshal.IsComObject(dte))
 				Marshal.ReleaseComObject(dte);
 			AppDomain.CurrentDomain.SetData("DTE", null);
