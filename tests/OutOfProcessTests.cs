@@ -68,20 +68,30 @@ namespace TestDriven.TestRunner.Tests
 		{
 			using (ClientTestRunner runner = Create<ClientTestRunner>("<testRunner />"))
 			{
-				bool finished = false;
+				// The runner process is up before the long run, so the abort lands while the test sleeps.
+				Run(runner, RecordingListener.SampleTests, PrintsEnvironment);
+				Exception abortError = null;
 				Thread aborter = new Thread(delegate()
 				{
-					while (!finished)
+					Thread.Sleep(5000);
+					try
 					{
-						Thread.Sleep(500);
 						runner.Abort();
 					}
+					catch (Exception e)
+					{
+						abortError = e;
+					}
 				});
-				aborter.Start();
 				Stopwatch watch = Stopwatch.StartNew();
+				aborter.Start();
 				Run(runner, RecordingListener.SampleTests, "SampleTests.RunnerProcessTests.Sleeps");
-				finished = true;
 				Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30));
+				aborter.Join();
+				Assert.Null(abortError);
+
+				const string addsTwoNumbers = "SampleTests.ArithmeticTests.AddsTwoNumbers";
+				Assert.Equal(TestState.Passed, Run(runner, RecordingListener.SampleTests, addsTwoNumbers).StateOf(addsTwoNumbers));
 			}
 		}
 

@@ -36,8 +36,18 @@ namespace TestDriven.TestRunner.NUnit
 
 		public void Abort()
 		{
-			if (_runner != null)
+			if (_runner == null)
+				return;
+			try
+			{
 				_runner.StopRun(true);
+			}
+			catch (ArgumentOutOfRangeException)
+			{
+				// NUnit 3.14 throws this while it tells the suites still running that they were
+				// cancelled: a suite it completes completes its parents too, and each leaves the list
+				// that it walks by index. The running test has been stopped by then.
+			}
 		}
 
 		class ResultListener : global::NUnit.Framework.Interfaces.ITestListener
