@@ -210,6 +210,12 @@ namespace TestDriven.TestRunner.Tests
 				Assert.Null(runner.Run(listener, listener, Path.Combine(dir, "SampleTests.dll"), ""));
 				Assert.Contains("VSTT coverage only works with assemblies that have PDB information.", listener.Trace);
 
+				// A run that throws still turns strong-name verification back on.
+				File.WriteAllText(Path.Combine(dir, "SampleTests.dll"), "not an image");
+				File.WriteAllText(Path.Combine(dir, "SampleTests.pdb"), "");
+				Assert.ThrowsAny<Exception>(() => runner.Run(listener, listener, Path.Combine(dir, "SampleTests.dll"), ""));
+				Assert.Matches("skipping strong name verification(.|\n)*verifying strong names again", listener.Trace);
+
 				using (new RegistryValues(Registry.LocalMachine, @"SOFTWARE\Microsoft\VisualStudio\8.0", "InstallDir", "/nowhere/Common7/IDE"))
 				{
 					Assert.False(runner.Available);

@@ -115,6 +115,11 @@ namespace TestDriven.TestRunner.Tests
 			Assert.Contains("Try using a 'Debugger Type' of 'Managed Only' or 'Mixed Only'", listener.Trace);
 			Assert.Throws<ArgumentException>(() => dte.Solution.Item("Tests..Surrogate.csproj"));
 			Assert.False(File.Exists(Path.Combine(dir, "Tests..Surrogate.csproj")));
+
+			// A surrogate written over a longer file keeps no trace of it.
+			File.WriteAllText(Path.Combine(dir, "Tests..Surrogate.csproj"), new string(' ', 1000) + "<Old />");
+			MSBuildUtilities.CreateTestProject(Path.Combine(dir, "Tests..Surrogate.csproj"));
+			new XmlDocument().Load(Path.Combine(dir, "Tests..Surrogate.csproj"));
 		}
 
 		[Fact]

@@ -74,7 +74,7 @@ namespace TestDriven.TestRunner
                 {
                     string[] guidArray = property.Value.Split( ';' );
                     if ( guidArray[0] == subtypeGuid )
-                        property.Value = guidArray[1];
+                        property.Value = string.Join( ";" , guidArray , 1 , guidArray.Length - 1 );
                 }
             }
             project.Save( projectFile );
@@ -130,7 +130,7 @@ namespace TestDriven.TestRunner
         {
             string extension = Path.GetExtension( file );
             string projContent = findProjectContentByExtension( extension );
-            using ( FileStream stream = File.OpenWrite( file ) )
+            using ( FileStream stream = File.Create( file ) )
             {
                 using ( StreamWriter writer = new StreamWriter( stream ) )
                 {

@@ -116,10 +116,15 @@ namespace TestDriven.TestRunner.Coverage
 			instrumentFiles(traceListener, assembliesToCover, toolsDir);
 			string cmd = Path.Combine(sdkBinDir, "sn.exe");
 			executeOutOfProc(traceListener, cmd, new string[] { "-Vr", "*" }, true);
-			TestRunResult result = runOutOfProc(testListener, traceListener, assemblyPath, testPath);
-			// Not in a finally block, so an exception from the run leaves verification skipping
-			// registered.
-			executeOutOfProc(traceListener, cmd, new string[] { "-Vu", "*" }, true);
+			TestRunResult result;
+			try
+			{
+				result = runOutOfProc(testListener, traceListener, assemblyPath, testPath);
+			}
+			finally
+			{
+				executeOutOfProc(traceListener, cmd, new string[] { "-Vu", "*" }, true);
+			}
 			return result;
 		}
 
