@@ -131,8 +131,8 @@ namespace TestDriven.TestRunner
 			if (environmentAttribute != null) {
 				environmentVariables = new Hashtable();
 				string environment = environmentAttribute.Value;
-				foreach (string pair in environment.Split(';')) {
-					string[] parts = pair.Split('=');
+				foreach (string pair in environment.Split(new char[] {';'}, StringSplitOptions.RemoveEmptyEntries)) {
+					string[] parts = pair.Split(new char[] {'='}, 2);
 					string key = parts[0];
 					string value = parts[1];
 					environmentVariables[key] = value;
@@ -167,8 +167,10 @@ namespace TestDriven.TestRunner
 
 		protected override void Dispose(bool disposing)
 		{
-			_managerAnyCpu.Dispose();
-			_managerX86.Dispose();
+			if (_managerAnyCpu != null)
+				_managerAnyCpu.Dispose();
+			if (_managerX86 != null)
+				_managerX86.Dispose();
 			base.Dispose(disposing);
 		}
 
@@ -288,10 +290,15 @@ namespace TestDriven.TestRunner
 							startInfo.EnvironmentVariables[(string) de.Key] = (string) de.Value;
 						}
 					}
+					if (process != null)
+						process.Dispose();
 					process = Process.Start(startInfo);
 					testRunner = testRunnerManager.WaitForTestRunner( TimeSpan.FromSeconds(30) );
-					if ( testRunner == null )
+					if ( testRunner == null ) {
+						if (!process.HasExited)
+							process.Kill();
 						throw new NoTestRunnerException("Couldn't connect to test runner process");
+					}
 				}
 				return testRunner;
 			}

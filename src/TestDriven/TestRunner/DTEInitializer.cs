@@ -24,6 +24,7 @@ namespace TestDriven.TestRunner
 				remoteDTEInit = (RemoteDTEInitializer) domain.CreateInstanceFromAndUnwrap(
 					type.Assembly.CodeBase, type.FullName);
 				remoteDTEInit.SetUp(p);
+				Marshal.Release(p);
 			}
 		}
 

@@ -186,16 +186,21 @@ namespace TestDriven.TestRunner
                 else
                     debugProject = selectedProject;
 
-            if ( selectedProject != null )
+            try
             {
-				tryWarning( traceListener , selectedProject );
-                string workingDir = Path.GetDirectoryName( application );
-                DebugUtils.DebugProgram( debugProject , application , 
-                    workingDir , args );
+                if ( selectedProject != null )
+                {
+                    tryWarning( traceListener , selectedProject );
+                    string workingDir = Path.GetDirectoryName( application );
+                    DebugUtils.DebugProgram( debugProject , application , 
+                        workingDir , args );
+                }
             }
-
-            if ( surrogateProject != null )
-                removeProjectWithoutSubtype( dte , surrogateProject );
+            finally
+            {
+                if ( surrogateProject != null )
+                    removeProjectWithoutSubtype( dte , surrogateProject );
+            }
         }
 
         private static bool checkForProjectSubtype( _DTE dte , Project project )
@@ -299,7 +304,7 @@ namespace TestDriven.TestRunner
 				Property debuggerTypeProperty = project.ConfigurationManager.ActiveConfiguration.Properties.Item( "DebuggerType" );
 				switch ( ( DebuggerType ) debuggerTypeProperty.Value )
 				{
-					case DebuggerType.NativeOnly:
+					case DebuggerType.Mixed:
 						break;
 					case DebuggerType.ManagedOnly:
 						break;

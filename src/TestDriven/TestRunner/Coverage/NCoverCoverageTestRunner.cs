@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security;
 using EnvDTE;
 using Microsoft.Win32;
 using TortaTec.EnvDte;
@@ -256,9 +257,13 @@ namespace TestDriven.TestRunner.Coverage
                 catch( Exception x )
                 {
                     Debug.WriteLine( x );
+                    traceListener.WriteLine( x.Message );
+                    return null;
                 }
                 finally
                 {
+                    if ( testRunnerProcess != null )
+                        testRunnerProcess.Dispose();
                     testRunnerProcess = null;
                 }
 
@@ -284,8 +289,9 @@ namespace TestDriven.TestRunner.Coverage
                 "	<NoLog>false</NoLog>\r\n" +
                 "	<NoXslCopy>false</NoXslCopy>\r\n" +
                 "</ProfilerSettings>";
-            return string.Format( format , commandLineExe , commandLineArgs , 
-                assemblies , coverageFile );
+            return string.Format( format , SecurityElement.Escape( commandLineExe ) , 
+                SecurityElement.Escape( commandLineArgs ) , SecurityElement.Escape( assemblies ) , 
+                SecurityElement.Escape( coverageFile ) );
         }
 
         private static string getAssemblyNames( string[] assembliesToCover )

@@ -158,15 +158,19 @@ namespace TestDriven.TestRunner.Coverage
 				catch (Exception ex)
 				{
 					Debug.WriteLine(ex);
+					traceListener.WriteLine(ex.Message);
+					return null;
 				}
 				finally
 				{
+					if (testRunnerProcess != null)
+						testRunnerProcess.Dispose();
 					testRunnerProcess = null;
 				}
 			}
 
-			// Always reports executed and successful; individual test outcomes reach the caller
-			// through the remote listeners.
+			// Reports executed and successful once the process has run; individual test outcomes
+			// reach the caller through the remote listeners.
 			TestRunResult result = new TestRunResult();
 			result.IsExecuted = true;
 			result.IsSuccess = true;
@@ -266,16 +270,18 @@ namespace TestDriven.TestRunner.Coverage
 			startInfo.UseShellExecute = false;
 			startInfo.CreateNoWindow = true;
 	
-			Process process = Process.Start(startInfo);
-			if (showOutput)
+			using (Process process = Process.Start(startInfo))
 			{
-				string output = process.StandardOutput.ReadToEnd();
-				if (traceListener != null)
-					traceListener.WriteLine(output);
-			}
-			process.WaitForExit();
+				if (showOutput)
+				{
+					string output = process.StandardOutput.ReadToEnd();
+					if (traceListener != null)
+						traceListener.WriteLine(output);
+				}
+				process.WaitForExit();
 
-			return process.ExitCode;
+				return process.ExitCode;
+			}
 		}
 		
 		private static string flattenArgs(string[] args)

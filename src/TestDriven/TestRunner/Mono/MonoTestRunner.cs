@@ -41,15 +41,17 @@ namespace TestDriven.TestRunner.Mono
 					info.FileName = monoApplication.ApplicationPath;
 					info.CreateNoWindow = true;
 					info.UseShellExecute = false;
-					Process process = Process.Start(info);
-					process.WaitForExit();
+					using (Process process = Process.Start(info))
+						process.WaitForExit();
 				}
 				catch (Exception ex)
 				{
 					Trace.WriteLine(ex);
+					traceListener.WriteLine(ex.Message);
+					return null;
 				}
-				// Always reports executed and successful; the real outcomes reach the caller
-				// through the test listener.
+				// Reports executed and successful once the process has run; the real outcomes
+				// reach the caller through the test listener.
 				TestRunResult result = new TestRunResult();
 				result.IsExecuted = true;
 				result.IsSuccess = true;

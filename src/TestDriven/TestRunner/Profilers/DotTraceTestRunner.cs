@@ -68,11 +68,12 @@ namespace TestDriven.TestRunner.Profilers
 			bool x86 = ImageUtilities.Is32Bit(assemblyPath);
 			using (ProcessInvoker invoker = new ProcessInvoker(x86, null, method, parms))
 			{
+				string comPlusVersionBackup = Environment.GetEnvironmentVariable("ComPlus_Version");
 				try
 				{
 					ProcessStartInfo info = invoker.StartInfo;
 					// Pins the profiled child to the same CLR version. It is set in this process's
-					// environment, which the child inherits.
+					// environment, which the child inherits, until the run ends.
 					SetEnvironmentVariable("ComPlus_Version", RuntimeEnvironment.GetSystemVersion());
 					string commandLine = '"' + info.FileName + '"' + " " + info.Arguments;
 					string workingDir = Path.GetDirectoryName(assemblyPath);
@@ -86,12 +87,16 @@ namespace TestDriven.TestRunner.Profilers
                 catch (Exception ex)
                 {
                     Trace.WriteLine(ex);
+                    traceListener.WriteLine(ex.Message);
+                    return null;
                 }
     			finally
                 {
 					this.runningProfiler = null;
+					SetEnvironmentVariable("ComPlus_Version", comPlusVersionBackup);
 				}
-				// Always reports success; test outcomes are reported through the listeners.
+				// Reports success once the profiler has run; test outcomes are reported through
+				// the listeners.
 				TestRunResult result = new TestRunResult();
 				result.IsExecuted = true;
 				result.IsSuccess = true;

@@ -122,8 +122,8 @@ namespace TestDriven.TestRunner.Server
 
 		private void TestRunnerNotifyIcon_DoubleClick(object sender, System.EventArgs e)
 		{
-			TestRunnerServerFrom form = new TestRunnerServerFrom(_server);
-			form.ShowDialog(this);
+			using (TestRunnerServerFrom form = new TestRunnerServerFrom(_server))
+				form.ShowDialog(this);
 		}
 
 		private void menuItem1_Click(object sender, EventArgs e)
