@@ -118,10 +118,10 @@ namespace TestDriven.TestRunner
 
 			XmlAttribute targetsFileAttribute = section.Attributes["targetsFile"];
 			if (targetsFileAttribute != null) {
-				string bactUri = section.BaseURI;
-				string bactPath = Path.GetDirectoryName(new Uri(bactUri).LocalPath);
+				string baseUri = section.BaseURI;
+				string basePath = Path.GetDirectoryName(new Uri(baseUri).LocalPath);
 				string targetsFile = Environment.ExpandEnvironmentVariables(targetsFileAttribute.Value);
-				targetsFile = Path.Combine(bactPath, targetsFile);
+				targetsFile = Path.Combine(basePath, targetsFile);
 				buildGlobalProperties = new Hashtable();
 				buildGlobalProperties["CustomAfterMicrosoftCommonTargets"] = targetsFile;
 			}
@@ -197,7 +197,7 @@ namespace TestDriven.TestRunner
 					}
 					return _testRunner.Run(testListener, traceListener, assemblyPath, testPath);
 				} finally {
-					if (_debugger != null) ((IDisposable)_debugger).Dispose();
+					if (_debugger != null) _debugger.Dispose();
 				}
 			} catch (Exception ex) {
 				traceListener.WriteLine( ex.Message );
