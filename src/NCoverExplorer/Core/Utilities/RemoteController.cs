@@ -80,9 +80,9 @@ namespace NCoverExplorer.Core.Utilities
 				Marshal.Copy(cc, 0, cds.Buffer, cc.Length);
 				// SendMessage blocks until the receiver handles the message, so the buffer can be
 				// freed straight after.
-				bool wParameterIndicator = SendMessage(intPtr, WM_COPYDATA, IntPtr.Zero, ref cds);
+				bool success = SendMessage(intPtr, WM_COPYDATA, IntPtr.Zero, ref cds);
 				Marshal.FreeHGlobal(cds.Buffer);
-				return wParameterIndicator;
+				return success;
 			}
 			else
 			{

@@ -20,7 +20,7 @@ namespace TestDriven.TestRunner.Server
 		private ContextMenu TestRunnerContextMenu;
 		private MenuItem StopMenuItem;
 		private MenuItem InfoMenuItem;
-		private MenuItem menuItem1;
+		private MenuItem DebugMenuItem;
 		/// <summary> 
 		/// Required designer variable.
 		/// </summary>
@@ -69,7 +69,7 @@ namespace TestDriven.TestRunner.Server
 			this.TestRunnerNotifyIcon = new System.Windows.Forms.NotifyIcon(this.components);
 			this.TestRunnerContextMenu = new System.Windows.Forms.ContextMenu();
 			this.StopMenuItem = new System.Windows.Forms.MenuItem();
-			this.menuItem1 = new System.Windows.Forms.MenuItem();
+			this.DebugMenuItem = new System.Windows.Forms.MenuItem();
 			this.InfoMenuItem = new System.Windows.Forms.MenuItem();
 			// 
 			// TestRunnerNotifyIcon
@@ -83,7 +83,7 @@ namespace TestDriven.TestRunner.Server
 			// 
 			this.TestRunnerContextMenu.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
 																								   this.StopMenuItem,
-																								   this.menuItem1,
+																								   this.DebugMenuItem,
 																								   this.InfoMenuItem});
 
 			// 
@@ -93,11 +93,11 @@ namespace TestDriven.TestRunner.Server
 			this.StopMenuItem.Text = "Stop";
 			this.StopMenuItem.Click += new System.EventHandler(this.StopMenuItem_Click);
 			// 
-			// menuItem1
+			// DebugMenuItem
 			// 
-			this.menuItem1.Index = 1;
-			this.menuItem1.Text = "Debug";
-			this.menuItem1.Click += new EventHandler(this.menuItem1_Click);
+			this.DebugMenuItem.Index = 1;
+			this.DebugMenuItem.Text = "Debug";
+			this.DebugMenuItem.Click += new EventHandler(this.DebugMenuItem_Click);
 
 			// 
 			// InfoMenuItem
@@ -126,7 +126,7 @@ namespace TestDriven.TestRunner.Server
 				form.ShowDialog(this);
 		}
 
-		private void menuItem1_Click(object sender, EventArgs e)
+		private void DebugMenuItem_Click(object sender, EventArgs e)
 		{
 			// Lets a debugger be attached to the runner process on demand.
 			Debugger.Launch();
