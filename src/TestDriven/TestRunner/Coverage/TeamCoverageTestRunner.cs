@@ -138,11 +138,10 @@ namespace TestDriven.TestRunner.Coverage
 			object[] args = new object[] { testListenerUrl, traceListenerUrl, assemblyPath, testPath, null };
 			// The child process bitness follows the test assembly image.
 			bool is32BitProcess = ImageUtilities.Is32Bit(assemblyPath);
-			Delegate del = new RunDelegate(run);
-			using (ProcessInvoker process = new ProcessInvoker(is32BitProcess, null, del.Method, args))
+			using (ProcessInvoker invoker = new ProcessInvoker(is32BitProcess, null, new RunDelegate(run).Method, args))
 			{
 				// Get start info
-				ProcessStartInfo info = process.StartInfo;
+				ProcessStartInfo info = invoker.StartInfo;
 				info.UseShellExecute = false;
 				info.CreateNoWindow = true;
 

@@ -41,7 +41,7 @@ namespace TestDriven.TestRunner.Mono
 					if (mono == null)
 						return null;
 					return (string)mono.GetValue("SdkInstallRoot");
-				};
+				}
 			}
 		}
 
