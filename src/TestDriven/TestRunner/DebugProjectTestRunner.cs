@@ -230,9 +230,9 @@ namespace TestDriven.TestRunner
 
             string uniqueName = Path.Combine( Path.GetDirectoryName( 
                 testProject.UniqueName ) , projectFileName );
-            Project subtypeProject = findProject( dte.Solution , uniqueName );
-            if ( subtypeProject != null )
-                return subtypeProject;
+            Project surrogateProject = findProject( dte.Solution , uniqueName );
+            if ( surrogateProject != null )
+                return surrogateProject;
 
             string file = Path.Combine( Path.GetDirectoryName( projectFile ) , projectFileName );
 			// We don't ever want a read-only project
@@ -250,10 +250,10 @@ namespace TestDriven.TestRunner
 
             MSBuildUtilities.CreateTestProject( file );
 
-            subtypeProject = dte.Solution.AddFromFile( file , false );
-            VSProject project = subtypeProject.Object as VSProject;
+            surrogateProject = dte.Solution.AddFromFile( file , false );
+            VSProject project = surrogateProject.Object as VSProject;
             project.References.AddProject( testProject );
-            return subtypeProject;
+            return surrogateProject;
         }
 
         private static Project findProject ( Solution solution , string uniqueName )
